@@ -53,11 +53,11 @@ internal sealed class SetupForm:Form{
    status.Text=savedPair?"Saved pairing detected. No new token is needed.":"Use the vendor ID shown in MART POS Print Settings.";start.Enabled=true;
   }catch{start.Enabled=false;installation.Text="Unable to check Windows services. Reopen setup as Administrator.";}
  }
- void StopDiscovery(){try{if(discovery!=null&&!discovery.HasExited)discovery.Kill();}catch{}discovery=null;}
+ void StopDiscovery(){try{if(discovery!=null&&!discovery.HasExited)discovery.Kill();}catch{}if(discovery!=null)discovery.Dispose();discovery=null;}
  void Discover(object sender,EventArgs e){
   // The same button both starts discovery and stops a running one.
   if(discovery!=null&&!discovery.HasExited){StopDiscovery();discover.Text="Start printer discovery";return;}
-  try{string script=Path.Combine(Root,"WINDOWS\\Printer-Discovery.ps1");if(!File.Exists(script))throw new Exception();
+  try{StopDiscovery();string script=Path.Combine(Root,"WINDOWS\\Printer-Discovery.ps1");if(!File.Exists(script))throw new Exception();
    discovery=new Process();discovery.StartInfo=new ProcessStartInfo(PowerShell,"-NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+script+"\""){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};
    // Both streams are drained and ignored so discovery output cannot block the process.
    discovery.OutputDataReceived+=new DataReceivedEventHandler(delegate(object s,DataReceivedEventArgs a){});
@@ -66,7 +66,7 @@ internal sealed class SetupForm:Form{
    // BeginInvoke away from a disposed or handle-less form.
    discovery.EnableRaisingEvents=true;discovery.Exited+=delegate{if(!IsDisposed&&IsHandleCreated)BeginInvoke((Action)delegate{discover.Text="Start printer discovery";log.AppendText("Discovery stopped. If no printers appeared, another MART discovery helper may own port 17849.\r\n");});};
    discovery.Start();discovery.BeginOutputReadLine();discovery.BeginErrorReadLine();discover.Text="Stop printer discovery";log.AppendText("Discovery launched. In the portal click Find local printers; allow local-network access.\r\n");
-  }catch{MessageBox.Show(this,"Unable to launch discovery. Extract the entire ZIP with its WINDOWS folder.");}
+  }catch{StopDiscovery();MessageBox.Show(this,"Unable to launch discovery. Extract the entire ZIP with its WINDOWS folder.");}
  }
  async void Run(object sender,EventArgs e){
   if(!System.Text.RegularExpressions.Regex.IsMatch(profile.Text.Trim(),"^[0-9]{1,20}$")){MessageBox.Show(this,"Enter the MART vendor ID shown in POS.");return;}
